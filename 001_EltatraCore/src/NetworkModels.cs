@@ -7,6 +7,7 @@ namespace Eltatra.Core;
 public enum NetworkMode { direct, two_hop }
 public enum ExitKind { single_isp, residential_static }
 public enum NetworkFailurePolicy { block, direct }
+public enum TunnelProtocol { wireguard }
 public sealed record ExitNode(string Id, ExitKind Kind, string CountryCode, TunnelProtocol Transport, string Host, int Port, string CredentialReference);
 public sealed record NetworkProfile(string Revision, NetworkMode Mode, IReadOnlyList<ExitNode>? Hops = null, NetworkFailurePolicy FailurePolicy = NetworkFailurePolicy.block, int SchemaVersion = 1)
 {

@@ -215,7 +215,7 @@ public static class QemuCommand
             arguments.AddRange(new[]
             {
                 "-chardev", "socket,id=share,path=" + Escape(shareSocket) + ",reconnect-ms=1000",
-                "-device", "virtserialport,bus=vser0.0,chardev=share,name=fun.reet.share",
+                "-device", "virtserialport,bus=vser0.0,chardev=share,name=" + SharedFolderServer.PortName,
             });
         }
         if (audioDriver is not null)
