@@ -57,4 +57,50 @@ public class UpdateTests
         Assert.False(Directory.Exists(Path.Combine(app, "qemu.old-update")));
         Assert.False(Directory.Exists(UpdateInstaller.Staging(app)));
     }
+
+    /// <summary>Runs the controller's loop against a feed of the test's until it has an answer.</summary>
+    static async Task<(UpdateController, Handler)> RunAsync(string app, byte[] archive, string sha)
+    {
+        var handler = new Handler(r => r.RequestUri!.AbsolutePath.EndsWith(".json")
+            ? new HttpResponseMessage(HttpStatusCode.OK) { Content = new ByteArrayContent(Support.Envelope(Key.Private, Release(10001, sha, archive.Length))) }
+            : new HttpResponseMessage(HttpStatusCode.OK) { Content = new ByteArrayContent(archive) });
+        var updater = new UpdateController(app, new HttpClient(handler), Key.Public);
+        using var stop = new CancellationTokenSource();
+        var run = updater.RunAsync(stop.Token);
+        for (var i = 0; i < 200 && updater.Ready is null && updater.Note is null; i++) await Task.Delay(50);
+        stop.Cancel();
+        await run;
+        return (updater, handler);
+    }
+
+    static string App() => Directory.CreateDirectory(Path.Combine(AppContext.BaseDirectory, "app-" + Guid.NewGuid().ToString("N"))).FullName;
+
+    [Fact]
+    public async Task ANewerReleaseIsDownloadedCheckedAndStaged()
+    {
+        var app = App();
+        var archive = Zip(Package);
+        var (updater, _) = await RunAsync(app, archive, Convert.ToHexStringLower(SHA256.HashData(archive)));
+        Assert.Equal(10001, updater.Ready?.Build);
+        Assert.Null(updater.Note);
+        Assert.True(File.Exists(Path.Combine(UpdateInstaller.Staging(app), "10001", "EltatraPuhuiAI", "EltatraPuhuiAI.exe")));
+    }
+
+    [Fact]
+    public async Task AnArchiveWithAnotherHashIsDeletedAndNoted()
+    {
+        var app = App();
+        var (updater, _) = await RunAsync(app, Zip(Package), new string('b', 64));
+        Assert.Null(updater.Ready);
+        Assert.NotNull(updater.Note);
+        Assert.Empty(Directory.GetFiles(UpdateInstaller.Staging(app), "*", SearchOption.AllDirectories));
+    }
+
+    [Fact]
+    public async Task ABlockedFolderGetsANoteAndNoDownload()
+    {
+        var (updater, handler) = await RunAsync(Support.Temp(), Zip(Package), new string('b', 64));
+        Assert.Equal(UpdateInstaller.Blocker(Support.Temp()), updater.Note);
+        Assert.Single(handler.Requests);
+    }
 }
