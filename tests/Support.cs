@@ -8,9 +8,19 @@ namespace Eltatra.Tests;
 
 static class Support
 {
-    /// <summary>AppState lives under the user's data folder; tests keep theirs in a temp folder.</summary>
+    /// <summary>Outside the tests' temp folder, as an unpacked program is (UpdateInstaller.Blocker).</summary>
+    public static readonly string Outside = Path.GetTempPath();
+
+    /// <summary>
+    /// AppState lives under the user's data folder, and the program treats a folder under the temp
+    /// path as an unextracted zip: tests keep both in a temp folder of their own.
+    /// </summary>
     [ModuleInitializer]
-    internal static void IsolateAppState() => Environment.SetEnvironmentVariable("XDG_DATA_HOME", Temp());
+    internal static void Isolate()
+    {
+        Environment.SetEnvironmentVariable("TMPDIR", Directory.CreateDirectory(Path.Combine(Outside, "eltatra-tests-" + Guid.NewGuid().ToString("N")[..8])).FullName);
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Temp());
+    }
 
     public static string Temp()
     {

@@ -73,7 +73,7 @@ public class UpdateTests
         return (updater, handler);
     }
 
-    static string App() => Directory.CreateDirectory(Path.Combine(AppContext.BaseDirectory, "app-" + Guid.NewGuid().ToString("N"))).FullName;
+    static string App() => Directory.CreateDirectory(Path.Combine(Support.Outside, "eltatra-app-" + Guid.NewGuid().ToString("N"))).FullName;
 
     [Fact]
     public async Task ANewerReleaseIsDownloadedCheckedAndStaged()
