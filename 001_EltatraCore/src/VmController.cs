@@ -319,9 +319,7 @@ public sealed class VmController : INotifyPropertyChanged
             });
             File.Copy(manifest, Path.Combine(destination, ManifestName));
             var settings = Settings with { DiskGiB = (int)Math.Ceiling(new FileInfo(disk).Length / (double)(1L << 30)) };
-            var temp = Path.Combine(destination, SettingsName + ".tmp");
-            await File.WriteAllTextAsync(temp, JsonSerializer.Serialize(settings));
-            File.Move(temp, Path.Combine(destination, SettingsName));
+            MachineIdentity.AtomicWrite(Path.Combine(destination, SettingsName), JsonSerializer.Serialize(settings));
             progress?.Report(1);
             SwitchTo(destination);
             Busy = false;

@@ -34,14 +34,9 @@ public static class UpdateFeed
             using var doc = JsonDocument.Parse(feed);
             // The payload is verified as raw bytes before it is deserialized, so any unsigned
             // field is never trusted.
-            var payload = LicenseVerifier.DecodeBase64Url(doc.RootElement.GetProperty("payload").GetString());
-            var sig = LicenseVerifier.DecodeBase64Url(doc.RootElement.GetProperty("sig").GetString());
-            var pubKey = LicenseVerifier.DecodeBase64Url(key);
-            if (payload is null || sig is null || pubKey is null ||
-                sig.Length != Org.BouncyCastle.Math.EC.Rfc8032.Ed25519.SignatureSize ||
-                pubKey.Length != Org.BouncyCastle.Math.EC.Rfc8032.Ed25519.PublicKeySize ||
-                !Org.BouncyCastle.Math.EC.Rfc8032.Ed25519.Verify(sig, 0, pubKey, 0, payload, 0, payload.Length))
-                throw new WorkspaceException("更新信息签名无效，已忽略。");
+            var payload = LicenseVerifier.Verified(doc.RootElement.GetProperty("payload").GetString(),
+                doc.RootElement.GetProperty("sig").GetString(), key)
+                ?? throw new WorkspaceException("更新信息签名无效，已忽略。");
             r = JsonSerializer.Deserialize<UpdateRelease>(payload)!;
         }
         catch (WorkspaceException) { throw; }
