@@ -40,6 +40,8 @@ public class VmTests
         var iso = Path.Combine(workspace, "install.iso");
         File.WriteAllBytes(iso, new byte[1 << 16]);
         vm.ChooseInstaller(iso);
+        vm.ChooseSharedFolder(Support.Temp());
+        vm.SetMicrophone(true);
         var readyWhenRunning = false;
         vm.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(vm.Status) && vm.Status == "运行中") readyWhenRunning = vm.Active && !vm.Busy; };
         var before = RuntimeFolders();
