@@ -29,8 +29,6 @@ public sealed class AppState
     public void Save()
     {
         Directory.CreateDirectory(Root);
-        var temp = FilePath + ".tmp-" + Guid.NewGuid().ToString("N");
-        File.WriteAllText(temp, JsonSerializer.Serialize(this));
-        File.Move(temp, FilePath, overwrite: true);
+        MachineIdentity.AtomicWrite(FilePath, JsonSerializer.Serialize(this), overwrite: true);
     }
 }

@@ -103,14 +103,14 @@ public sealed record MachineIdentity(Guid Uuid, string Mac)
     }
 
     /// <summary>
-    /// The file appears complete or not at all. With overwrite false, an existing target makes the
-    /// move throw instead of being replaced.
+    /// The file appears complete or not at all. With overwrite false (the default), an existing
+    /// target makes the move throw instead of being replaced.
     /// </summary>
-    internal static void AtomicWrite(string path, string text)
+    internal static void AtomicWrite(string path, string text, bool overwrite = false)
     {
         string temp = path + ".tmp-" + Guid.NewGuid().ToString("N");
         File.WriteAllText(temp, text);
-        File.Move(temp, path, overwrite: false);
+        File.Move(temp, path, overwrite);
     }
 }
 

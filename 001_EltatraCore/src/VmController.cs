@@ -145,14 +145,10 @@ public sealed class VmController : INotifyPropertyChanged
         catch (Exception) { return null; }
     }
 
-    /// <summary>Temp file, then move: the file is either the old one or the new one.</summary>
     void Save<T>(string name, T value)
     {
         Directory.CreateDirectory(WorkspaceDirectory);
-        var path = InWorkspace(name);
-        var temp = path + ".tmp-" + Guid.NewGuid().ToString("N");
-        File.WriteAllText(temp, JsonSerializer.Serialize(value));
-        File.Move(temp, path, overwrite: true);
+        MachineIdentity.AtomicWrite(InWorkspace(name), JsonSerializer.Serialize(value), overwrite: true);
     }
 
     public async Task StartAsync()
