@@ -40,6 +40,16 @@ public static class LicenseVerifier
         return Ed25519.Verify(signature, 0, publicKey, 0, data, 0, data.Length) ? data : null;
     }
 
+    /// <summary>
+    /// A signed feed is {"payload", "sig"}, both base64url: its payload bytes when the signature
+    /// holds, else null. Malformed JSON throws.
+    /// </summary>
+    public static byte[]? VerifiedFeed(byte[] feed, string key)
+    {
+        using var doc = JsonDocument.Parse(feed);
+        return Verified(doc.RootElement.GetProperty("payload").GetString(), doc.RootElement.GetProperty("sig").GetString(), key);
+    }
+
     /// <summary>A token is "payload.signature", both base64url; the payload holds the claims.</summary>
     public static LicenseClaims Verify(string token, string publicKey)
     {

@@ -23,10 +23,8 @@ public static class TemplateFeed
         TemplateRelease r;
         try
         {
-            using var doc = JsonDocument.Parse(feed);
             // The payload is verified as raw bytes before any field of it is read.
-            var payload = LicenseVerifier.Verified(doc.RootElement.GetProperty("payload").GetString(),
-                doc.RootElement.GetProperty("sig").GetString(), key)
+            var payload = LicenseVerifier.VerifiedFeed(feed, key)
                 ?? throw new WorkspaceException("模板信息签名无效，已忽略。");
             using var body = JsonDocument.Parse(payload);
             var root = body.RootElement;

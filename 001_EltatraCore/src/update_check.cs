@@ -31,11 +31,9 @@ public static class UpdateFeed
         UpdateRelease r;
         try
         {
-            using var doc = JsonDocument.Parse(feed);
             // The payload is verified as raw bytes before it is deserialized, so any unsigned
             // field is never trusted.
-            var payload = LicenseVerifier.Verified(doc.RootElement.GetProperty("payload").GetString(),
-                doc.RootElement.GetProperty("sig").GetString(), key)
+            var payload = LicenseVerifier.VerifiedFeed(feed, key)
                 ?? throw new WorkspaceException("更新信息签名无效，已忽略。");
             r = JsonSerializer.Deserialize<UpdateRelease>(payload)!;
         }
