@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.Net.Sockets;
 using System.Text;
+using System.Text.Json.Nodes;
 using Eltatra.Core;
 
 namespace Eltatra.Tests;
@@ -119,6 +120,39 @@ public class VmTests
         Assert.Equal(other, vm.WorkspaceDirectory);
         Assert.Equal(other, AppState.Load().Workspace);
         Assert.Equal(other, new VmController(Support.Temp(), null, "none").WorkspaceDirectory);
+    }
+
+    /// <summary>
+    /// A QMP server that answers "slow" only when a later command is in, just before that command's
+    /// reply, so it arrives after the client has given up on it; replies echo name and id.
+    /// </summary>
+    [Fact]
+    public async Task ALateQmpReplyIsNotTakenForTheNextCommand()
+    {
+        var path = Path.Combine(Support.Temp(), "qmp.sock");
+        using var listener = new Socket(AddressFamily.Unix, SocketType.Stream, ProtocolType.Unspecified);
+        listener.Bind(new UnixDomainSocketEndPoint(path));
+        listener.Listen(1);
+        _ = Task.Run(async () =>
+        {
+            using var peer = new NetworkStream(await listener.AcceptAsync(), ownsSocket: true);
+            var reader = new StreamReader(peer);
+            async Task Reply(JsonNode command) => await peer.WriteAsync(Encoding.UTF8.GetBytes(
+                new JsonObject { ["return"] = command["execute"]!.GetValue<string>(), ["id"] = command["id"]?.DeepClone() }.ToJsonString() + "\n"));
+            await peer.WriteAsync("{\"QMP\":{}}\n"u8.ToArray());
+            JsonNode? held = null;
+            while (await reader.ReadLineAsync() is { } line)
+            {
+                var command = JsonNode.Parse(line)!;
+                if (command["execute"]!.GetValue<string>() == "slow") { held = command; continue; }
+                if (held is not null) await Reply(held);
+                await Reply(command);
+            }
+        });
+        await using var qmp = await QmpClient.ConnectAsync(path, TimeSpan.FromSeconds(5));
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => qmp.ExecuteAsync("slow", ct: new CancellationTokenSource(300).Token));
+        Assert.Equal("query-status", (await qmp.ExecuteAsync("query-status"))!.GetValue<string>());
+        Assert.Equal("stop", (await qmp.ExecuteAsync("stop"))!.GetValue<string>());
     }
 
     static readonly QemuInstallation Qemu = new("/q/qemu", "/fw,1/code.fd", "/fw/vars.fd");

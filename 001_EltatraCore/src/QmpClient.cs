@@ -5,8 +5,8 @@ using System.Text.Json.Nodes;
 namespace Eltatra.Core;
 
 /// <summary>
-/// Speaks QMP over a Unix socket. Only one command is in flight at a time, and replies are matched
-/// to it by order, not by id.
+/// Speaks QMP over a Unix socket. Only one command is in flight at a time, and its reply is matched
+/// to it by the id the command carries.
 /// </summary>
 public sealed class QmpClient : IAsyncDisposable
 {
@@ -18,6 +18,7 @@ public sealed class QmpClient : IAsyncDisposable
     readonly TaskCompletionSource greeting =
         new(TaskCreationOptions.RunContinuationsAsynchronously);
     TaskCompletionSource<JsonObject>? pending;
+    long lastId;
     public event Action<string>? Event;
     public event Action? Closed;
 
@@ -69,13 +70,15 @@ public sealed class QmpClient : IAsyncDisposable
                 string? line = await reader.ReadLineAsync();
                 if (line is null) break;
                 // Lines that are not JSON objects are skipped. Events go to Event, the greeting
-                // unblocks commands, and a return or error completes the current command.
+                // unblocks commands, and a return or error completes the current command when it
+                // carries that command's id; a late reply to an abandoned command is dropped.
                 if (JsonNode.Parse(line) is not JsonObject message) continue;
                 string? evt = message["event"]?.GetValue<string>();
                 if (evt is not null) Event?.Invoke(evt);
                 else if (message.ContainsKey("QMP")) greeting.TrySetResult();
-                else if (message.ContainsKey("return") || message.ContainsKey("error"))
-                    pending?.TrySetResult(message);
+                else if ((message.ContainsKey("return") || message.ContainsKey("error")) && pending is { } current
+                         && message["id"]?.GetValue<long>() == (long?)current.Task.AsyncState)
+                    current.TrySetResult(message);
             }
         }
         catch (Exception) { }
@@ -98,8 +101,9 @@ public sealed class QmpClient : IAsyncDisposable
         await gate.WaitAsync(ct);
         try
         {
-            pending = new TaskCompletionSource<JsonObject>(TaskCreationOptions.RunContinuationsAsynchronously);
-            var request = new JsonObject { ["execute"] = command };
+            long id = ++lastId;
+            pending = new TaskCompletionSource<JsonObject>(id, TaskCreationOptions.RunContinuationsAsynchronously);
+            var request = new JsonObject { ["execute"] = command, ["id"] = id };
             if (arguments is not null) request["arguments"] = arguments;
             byte[] frame = Encoding.UTF8.GetBytes(request.ToJsonString() + "\n");
             await stream.WriteAsync(frame, ct);
@@ -110,7 +114,8 @@ public sealed class QmpClient : IAsyncDisposable
         }
         finally
         {
-            // Clearing pending before release means a late reply finds no waiter and is dropped.
+            // Clearing pending before release means a late reply finds no waiter; one that comes
+            // after the next command is sent has the wrong id and is dropped too.
             pending = null;
             gate.Release();
         }
