@@ -251,6 +251,19 @@ public class VmTests
     }
 
     [Fact]
+    public async Task RenamingADirectoryLeavesFidsUnderASiblingNamedInOtherCase()
+    {
+        var root = Support.Temp();
+        Directory.CreateDirectory(Path.Combine(root, "Dir"));
+        Directory.CreateDirectory(Path.Combine(root, "dir"));
+        File.WriteAllText(Path.Combine(root, "dir", "a.txt"), "kept");
+        var p9 = await Serve(root, readOnly: false);
+        await p9.Ok(110, w => { w.Write(0u); w.Write(1u); w.Write((ushort)2); P9.Str(w, "dir"); P9.Str(w, "a.txt"); });
+        await p9.Ok(74, w => { w.Write(0u); P9.Str(w, "Dir"); w.Write(0u); P9.Str(w, "New"); });
+        await p9.Ok(12, w => { w.Write(1u); w.Write(0u); });
+    }
+
+    [Fact]
     public async Task AReadOnlyShareAnswersEROFS()
     {
         var p9 = await Serve(Support.Temp(), readOnly: true);

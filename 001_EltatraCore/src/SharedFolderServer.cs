@@ -33,6 +33,8 @@ public sealed class SharedFolderServer
     readonly Action<string>? log;
     readonly StringComparer names = OperatingSystem.IsWindows()
         ? StringComparer.OrdinalIgnoreCase : StringComparer.Ordinal;
+    readonly StringComparison nameCase = OperatingSystem.IsWindows()
+        ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal;
     readonly Dictionary<uint, Fid> fids = new();
     readonly Dictionary<string, ulong> paths;
     uint msize = 65536;
@@ -181,6 +183,11 @@ public sealed class SharedFolderServer
         or DirectoryNotFoundException => ENOENT,
         UnauthorizedAccessException   => EACCES,
         PathTooLongException          => ENAMETOOLONG,
+        // errno values come first: they are small numbers that Win32 codes also use (39 is
+        // ERROR_HANDLE_DISK_FULL), and a Windows HResult never equals one.
+        IOException ioe when ioe.HResult == ENOSPC                           => ENOSPC,
+        IOException ioe when ioe.HResult == EEXIST                           => EEXIST,
+        IOException ioe when ioe.HResult is ENOTEMPTY or 66 /* macOS ENOTEMPTY */ => ENOTEMPTY,
         IOException ioe when (ioe.HResult & 0xFFFF) == ERROR_HANDLE_DISK_FULL
                                      || (ioe.HResult & 0xFFFF) == ERROR_DISK_FULL => ENOSPC,
         IOException ioe when (ioe.HResult & 0xFFFF) == ERROR_FILE_EXISTS
@@ -188,9 +195,6 @@ public sealed class SharedFolderServer
         IOException ioe when (ioe.HResult & 0xFFFF) == ERROR_DIR_NOT_EMPTY             => ENOTEMPTY,
         IOException ioe when (ioe.HResult & 0xFFFF) == ERROR_SHARING_VIOLATION
                                      || (ioe.HResult & 0xFFFF) == ERROR_LOCK_VIOLATION  => EACCES,
-        IOException ioe when ioe.HResult == ENOSPC                           => ENOSPC,
-        IOException ioe when ioe.HResult == EEXIST                           => EEXIST,
-        IOException ioe when ioe.HResult is ENOTEMPTY or 66 /* macOS ENOTEMPTY */ => ENOTEMPTY,
         _ => EIO
     };
 
@@ -670,7 +674,7 @@ public sealed class SharedFolderServer
         if (!dir && !File.Exists(src)) throw new P9Error(ENOENT);
         // Moving a directory into itself or a descendant is refused, e.g. a into a/b; the trailing
         // separator keeps a from matching ab.
-        if (dir && (dst + Path.DirectorySeparatorChar).StartsWith(src + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
+        if (dir && (dst + Path.DirectorySeparatorChar).StartsWith(src + Path.DirectorySeparatorChar, nameCase))
             throw new P9Error(EINVAL);
         // On a case-insensitive comparer a case-only rename finds itself as the "existing" target,
         // so the target checks and overwrite are skipped.
@@ -690,7 +694,7 @@ public sealed class SharedFolderServer
         if (dir) Directory.Move(src, dst);
         else File.Move(src, dst, overwrite: !sameCase); // 仅改大小写时目标就是自己，不能覆盖
         // 挪动后把原路径及其下属的 fid 与 qid.path 一并改写过去
-        foreach (var k in paths.Keys.Where(k => names.Equals(k, src) || k.StartsWith(src + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)).ToList())
+        foreach (var k in paths.Keys.Where(k => names.Equals(k, src) || k.StartsWith(src + Path.DirectorySeparatorChar, nameCase)).ToList())
         {
             var id = paths[k];
             paths.Remove(k);
@@ -700,7 +704,7 @@ public sealed class SharedFolderServer
         // location.
         foreach (var x in fids.Values)
         {
-            if (!names.Equals(x.Path, src) && !x.Path.StartsWith(src + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) continue;
+            if (!names.Equals(x.Path, src) && !x.Path.StartsWith(src + Path.DirectorySeparatorChar, nameCase)) continue;
             x.Path = dst + x.Path[src.Length..];
         }
     }
