@@ -74,4 +74,16 @@ public class TemplateTests
         await Assert.ThrowsAsync<WorkspaceException>(() => TemplateDownloader.DownloadAsync(new HttpClient(Server(Archive)), release, folder, null, default, 1));
         Assert.Empty(Directory.GetFiles(folder));
     }
+
+    [Fact]
+    public async Task APartLeftByAnotherReleaseIsNotResumed()
+    {
+        var folder = Support.Temp();
+        var cut = new Handler(_ => new(HttpStatusCode.OK) { Content = new ByteArrayContent(Archive[..1000]) });
+        await Assert.ThrowsAsync<IOException>(() => TemplateDownloader.DownloadAsync(new HttpClient(cut), TemplateFeed.Parse(Feed(Sha), Key.Public), folder, null, default, 1));
+        var newer = RandomNumberGenerator.GetBytes(Archive.Length);
+        var release = TemplateFeed.Parse(Feed(Convert.ToHexStringLower(SHA256.HashData(newer))), Key.Public);
+        await TemplateDownloader.DownloadAsync(new HttpClient(Server(newer)), release, folder, null, default, 1);
+        Assert.Equal(newer, File.ReadAllBytes(Path.Combine(folder, "disk.raw.gz")));
+    }
 }

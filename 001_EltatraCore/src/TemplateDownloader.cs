@@ -52,6 +52,9 @@ public static class TemplateDownloader
         // Past this point the archive can only come from a verified partial file, so a stale or
         // bad one is removed.
         File.Delete(archive);
+        // The manifest is written before any byte arrives, so a partial file left by an interrupted
+        // download is discarded above when a different release is started.
+        File.WriteAllText(manifestPath, release.Manifest.GetRawText());
 
         var attempt = 1;
         while (true)
@@ -75,6 +78,7 @@ public static class TemplateDownloader
         if (Hash(part) != want)
         {
             File.Delete(part);
+            File.Delete(manifestPath);
             throw new WorkspaceException("模板下载后校验失败，已删除，请重试。");
         }
         File.Move(part, archive, true);
