@@ -240,7 +240,7 @@ public sealed class SharedFolderServer
     {
         var f = Path.GetFullPath(full);
         return names.Equals(f, Root)
-            || f.StartsWith(Root + Path.DirectorySeparatorChar, OperatingSystem.IsWindows() ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal);
+            || f.StartsWith(Root + Path.DirectorySeparatorChar, nameCase);
     }
 
     static bool IsDir(string p) => Directory.Exists(p);
