@@ -137,7 +137,7 @@ public static class UpdateInstaller
     public static void Apply(string appDir, string stagedApp)
     {
         var moved = new List<(string Live, string Backup)>();
-        var moved_in = new List<string>();
+        var movedIn = new List<string>();
         try
         {
             foreach (var name in Owned)
@@ -158,14 +158,14 @@ public static class UpdateInstaller
                 else Directory.Move(incoming, live);
                 // Rollback first deletes the new copies and then restores the backups, so each
                 // restore lands on a free path.
-                moved_in.Add(live);
+                movedIn.Add(live);
             }
         }
         catch (Exception e)
         {
             // Rollback errors are swallowed so that one failure does not stop the others from
             // being restored. The original error is reported.
-            foreach (var live in moved_in) try { Delete(live); } catch { }
+            foreach (var live in movedIn) try { Delete(live); } catch { }
             foreach (var (live, backup) in moved) try
             {
                 if (File.Exists(backup)) File.Move(backup, live); else Directory.Move(backup, live);
