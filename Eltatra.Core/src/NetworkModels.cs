@@ -24,10 +24,9 @@ public sealed record NetworkProfile(string Revision, NetworkMode Mode, IReadOnly
         if (Hops.Count < 1 || Hops.Count > 2 || Hops.Select(h => h.Id).Distinct().Count() != Hops.Count) throw new WorkspaceException("受管理网络需要一至两个不同的出口节点。");
         foreach (var h in Hops)
         {
-            int port = h.Port;
             // Country code must be exactly two uppercase ASCII letters; hosts reject whitespace,
             // '/' and '@' so no path or user part slips in.
-            if (string.IsNullOrEmpty(h.Id) || string.IsNullOrEmpty(h.CredentialReference) || h.CountryCode.Length != 2 || !h.CountryCode.All(c => c is >= 'A' and <= 'Z') || string.IsNullOrEmpty(h.Host) || h.Host.Any(char.IsWhiteSpace) || h.Host.Contains('/') || h.Host.Contains('@') || port < 1 || port > 65535) throw new WorkspaceException("出口节点配置不完整或格式错误。");
+            if (string.IsNullOrEmpty(h.Id) || string.IsNullOrEmpty(h.CredentialReference) || h.CountryCode.Length != 2 || !h.CountryCode.All(c => c is >= 'A' and <= 'Z') || string.IsNullOrEmpty(h.Host) || h.Host.Any(char.IsWhiteSpace) || h.Host.Contains('/') || h.Host.Contains('@') || h.Port < 1 || h.Port > 65535) throw new WorkspaceException("出口节点配置不完整或格式错误。");
         }
     }
 }
