@@ -395,12 +395,12 @@ public sealed class SharedFolderServer
         var atimeSec = r.U64(); var atimeNsec = r.U64();
         var mtimeSec = r.U64(); var mtimeNsec = r.U64();
 
-        // Size is 0x8, atime 0x10, mtime 0x20; a request setting only mode, uid or gid succeeds
-        // without touching the file, even on a read-only share.
-        if ((valid & (0x8 | 0x10 | 0x20)) == 0) return; // 只有权限/属主：没东西可改
+        const uint SIZE = 0x8, ATIME = 0x10, MTIME = 0x20, ATIME_SET = 0x80, MTIME_SET = 0x100;
+        // A request setting only mode, uid or gid succeeds without touching the file, even on a
+        // read-only share.
+        if ((valid & (SIZE | ATIME | MTIME)) == 0) return; // 只有权限/属主：没东西可改
         NotReadOnly();
         var p = f.Path;
-        const uint SIZE = 0x8, ATIME = 0x10, MTIME = 0x20, ATIME_SET = 0x80, MTIME_SET = 0x100;
         if ((valid & SIZE) != 0)
         {
             if (IsDir(p)) throw new P9Error(EISDIR);
@@ -726,8 +726,8 @@ public sealed class SharedFolderServer
         w.U64(total / 4096);
         w.U64(free / 4096);
         w.U64(free / 4096);
-        w.U64((ulong)(1 << 20));   // files
-        w.U64((ulong)(1 << 19));   // free files
+        w.U64(1 << 20);   // files
+        w.U64(1 << 19);   // free files
         w.U64(0);
         w.U32(255);
     }
