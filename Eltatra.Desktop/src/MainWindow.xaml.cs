@@ -28,7 +28,7 @@ public partial class MainWindow : Window {
         InitializeComponent();
         // Build metadata after '+' is dropped, so "1.2.3+abc" shows as "1.2.3". If the attribute
         // is absent, "0.1.0" is used.
-        version = System.Reflection.Assembly.GetExecutingAssembly().GetCustomAttribute<System.Reflection.AssemblyInformationalVersionAttribute>()?.InformationalVersion?.Split('+')[0] ?? "0.1.0";
+        version = Assembly.GetExecutingAssembly().GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion?.Split('+')[0] ?? "0.1.0";
         vm = new(AppContext.BaseDirectory, null, "gtk,zoom-to-fit=on,window-close=off,show-menubar=off");
         license = new(new DpapiCredentialStore(), version, null, "-QdZ9cavdaePuSfN8CiYIVorYoS1rqlBeDdCGxjRJg7", "https://service.example");
         // The node lookup is marshalled onto the UI thread because the licence service is also
@@ -238,11 +238,11 @@ public partial class MainWindow : Window {
             timeout.CancelAfter(TimeSpan.FromSeconds(60));
             using var feedRes = await http.SendAsync(feedReq, timeout.Token);
             if (!feedRes.IsSuccessStatusCode) throw new WorkspaceException("暂时拿不到模板信息（HTTP " + (int)feedRes.StatusCode + "），请稍后再试。");
-            var release = TemplateFeed.Parse(await feedRes.Content.ReadAsByteArrayAsync(timeout.Token), "Bq8G7pRhOODACQPy9d14jjezxZpIV4d5tfi9qZyRnSw");
+            var release = TemplateFeed.Parse(await feedRes.Content.ReadAsByteArrayAsync(timeout.Token), UpdateFeed.ProductionKey);
             var root = Path.GetPathRoot(Path.GetFullPath(folder))!;
             // A leftover disk.raw.gz.part from an interrupted run counts as already downloaded, so
             // the next import resumes instead of starting again.
-            long have = File.Exists(Path.Combine(folder, "disk.raw.gz.part")) ? new FileInfo(Path.Combine(folder, "disk.raw.gz.part")).Length : 0;
+            long have = File.Exists(Path.Combine(folder, TemplateDownloader.PartName)) ? new FileInfo(Path.Combine(folder, TemplateDownloader.PartName)).Length : 0;
             // Free space needed is the bytes still to download plus 22 GiB for the import. For
             // example, a 4 GiB release with 1 GiB already in the .part file needs 3 + 22 = 25 GiB
             // on that drive.
