@@ -9,7 +9,7 @@ using System.Threading.Tasks;
 namespace Eltatra.Core;
 
 /// <summary>
-/// 官网模板的续传下载。档案一席万两千六百 M；任何一刻失了连接都重来一席，等于永远下不来。进度落在档案旁边，每写够一兆便写一次；半席下载以档案大小量，续传点无需为另藏旁处，也无从失落。已成之席整体散列，散列不符便删去重来——半席不袭，错席不入。
+/// 官网模板的续传下载。档案有数 GB，若每次断线都从头下载，可能永远下不完。已下载的部分存在档案旁边的 .part 文件里，每满 1 MB 写入一次；续传点就是它的大小，无需另存，也不会丢失。下载完整后对整个文件计算散列，不符便删除重来：别的版本留下的半成品不续接，校验不过的档案不采用。
 /// </summary>
 public static class TemplateDownloader
 {
@@ -31,7 +31,7 @@ public static class TemplateDownloader
         var archive = Path.Combine(folder, "disk.raw.gz");
         var part = Path.Combine(folder, PartName);
 
-        // 况味有异时弃前物——半成品不可续接，沿着走下去便有了一颗别扭的 win11。
+        // 清单与本次发布不同时丢弃旧文件：别的版本留下的半成品不能续接，接上去只会得到损坏的磁盘。
         if (File.Exists(manifestPath) &&
             File.ReadAllText(manifestPath) != release.Manifest.GetRawText())
         {
@@ -45,7 +45,7 @@ public static class TemplateDownloader
         // rewritten.
         if (File.Exists(archive) && new FileInfo(archive).Length == release.Size
                                  && Hash(archive) == want)
-        { //已与汤沐一致
+        { // 已与发布信息一致
             File.WriteAllText(manifestPath, release.Manifest.GetRawText());
             return folder;
         }
@@ -91,14 +91,14 @@ public static class TemplateDownloader
     {
         var from = File.Exists(part) ? new FileInfo(part).Length : 0;
         // A partial file longer than the release cannot be resumed, so it is restarted.
-        if (from > release.Size) { File.Delete(part); from = 0; } // 不可能存在，有即世事异常，不喜此盘有端倪。
-        if (from == release.Size) return; // 既已成档，僅待散列审汤沐。
+        if (from > release.Size) { File.Delete(part); from = 0; } // 正常不会出现；出现说明文件已异常，从头下载。
+        if (from == release.Size) return; // 已下载完整，只待校验散列。
         using var request = new HttpRequestMessage(HttpMethod.Get, release.Url);
         // A Range header is sent only for a real resume, so a fresh download gets a plain GET.
         if (from > 0) request.Headers.Range = new RangeHeaderValue(from, null);
 
         using var response = await http.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, ct);
-        // 伺服器未依续传之意，而回整签——自零开只立即，续而追于整签尾，档案既损且终不见效。
+        // 服务器没有按续传请求返回部分内容，而是返回了整个文件：从零写起；若追加在已有部分之后，档案会损坏且永远校验不过。
         if (response.StatusCode == System.Net.HttpStatusCode.OK) from = 0;
         else if (response.StatusCode == System.Net.HttpStatusCode.PartialContent &&
                  response.Content.Headers.ContentRange?.From == from) { }
@@ -130,7 +130,7 @@ public static class TemplateDownloader
             }
         }
         progress?.Report((done, release.Size));
-        // 连接在中途止息并不报错——止于整签，与完好之档难辨；唯有计数最真。
+        // 连接中途结束时并不报错，与完整读完无法区分，只能靠字节计数判断。
         if (done != release.Size) throw new IOException("连接中断，继续下载。");
     }
 
