@@ -82,7 +82,6 @@ public static class TemplateDownloader
             throw new WorkspaceException("模板下载后校验失败，已删除，请重试。");
         }
         File.Move(part, archive, true);
-        File.WriteAllText(manifestPath, release.Manifest.GetRawText());
         return folder;
     }
 
